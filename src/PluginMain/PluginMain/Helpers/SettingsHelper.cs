@@ -86,6 +86,7 @@ namespace PluginMain.Helpers
             AdditionalInfo = settings.AdditionalInfo != null && settings.AdditionalInfo.Any() ? settings.AdditionalInfo : null;
             PartnersUrl = !string.IsNullOrWhiteSpace(settings.PartnersUrl) ? settings.PartnersUrl : PartnersUrl;
             UsersAssotiations = settings.UsersAssotiations != null && settings.UsersAssotiations.Any() ? settings.UsersAssotiations : null;
+            MonitoringServiceDomain = !string.IsNullOrWhiteSpace(settings.MonitoringServiceDomain) ? settings.MonitoringServiceDomain : MonitoringServiceDomain;
         }
 
         public static void ChangeIsNeedRebootProp()

@@ -71,7 +71,7 @@ namespace PluginMain
 
                 LicenseType licenseType = DependencyInjectionHelper.GetService<ILicenseService>().TryCheckLicense(updaterDllVersion).GetAwaiter().GetResult();
 
-                if (licenseType.Equals(LicenseType.Fail))
+                if (licenseType is LicenseType.Fail or LicenseType.Unlicensed)
                 {
                     _logger.Info($"Cannot start plugin - unlicensed");
 
@@ -167,7 +167,7 @@ namespace PluginMain
             {
                 SettingsHelper.CheckAndOverrideSettings();
 
-                tuple.viewManager.ShowOkPopup(Properties.Resource.Restart, Properties.Resource.Success);
+                tuple.viewManager.ShowOkPopup(Properties.Resource.UpdateSettings, Properties.Resource.Success);
             }
             catch (Exception ex)
             {

@@ -1,0 +1,33 @@
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+
+namespace Data.Helpers
+{
+    public static class ZipFileHalper
+    {
+        /// <summary>
+        /// Extracts every zip in <paramref name="sourcePath"/> whose name starts with one of <paramref name="names"/>, then deletes it.
+        /// </summary>
+        public static void ExtractToDirectory(string sourcePath, List<string> names, string destinationPath, bool overwrite)
+        {
+            foreach (var zipPath in Directory.GetFiles(sourcePath, "*.zip").Where(x => names.Any(Path.GetFileName(x).StartsWith)))
+            {
+                using (var archive = ZipFile.OpenRead(zipPath))
+                {
+                    foreach (var entry in archive.Entries)
+                    {
+                        var target = Path.Combine(destinationPath, entry.FullName);
+                        Directory.CreateDirectory(Path.GetDirectoryName(target));
+                        if (!string.IsNullOrEmpty(entry.Name))
+                        {
+                            entry.ExtractToFile(target, overwrite);
+                        }
+                    }
+                }
+                File.Delete(zipPath);
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace PluginMain.Dtos;
+
+public enum PathItemType
+{
+    FOLDER,
+    FILE
+}
