@@ -1,0 +1,109 @@
+using System;
+using System.IO;
+using System.Reflection;
+using Data.Enums;
+using PluginMain.Helpers;
+using Xunit;
+using static PluginMain.Tests.TestFront;
+
+namespace PluginMain.Tests
+{
+    public class MainPluginTests
+    {
+        [Fact]
+        public void Start_WithoutMonitoringService_FallsBackToFreeAndStartsNewestInstance()
+        {
+            using (StartPlugin())
+            {
+                Assert.Equal(LicenseType.Free, MainPlugin.LicenseType);
+                Assert.Equal(new Version(2, 0, 0, 0), MainPlugin.InstancePluginVersion);
+                Assert.Contains("[notification] PluginMain: PluginMain started!", Front.Messages);
+                Assert.Contains("Example instance 2.0.0.0 started", PluginLog());
+            }
+        }
+
+        [Fact]
+        public void Menu_ShowsOwnEntriesAndInstanceButtons_InstanceButtonAnswers()
+        {
+            using (StartPlugin())
+            {
+                var popups = Press("PluginMain", 3);
+
+                Assert.Equal("PluginMain: Restart, Check updates, Update settings, Example: hello, Example: change config", popups[0]);
+                Assert.Equal("Example instance: Hello from the example instance 2.0.0.0", popups[1]);
+            }
+        }
+
+        [Fact]
+        public void Menu_Restart_RebootsThroughTimerAfterInstanceBeforeReboot()
+        {
+            using (var skin = StartPlugin())
+            {
+                Assert.Equal("Restart: Success", Press("PluginMain", 0)[1]);
+                Assert.True(SettingsHelper.IsNeedReboot);
+
+                var timerEvent = typeof(MainPlugin).GetMethod("TimerEvent", BindingFlags.NonPublic | BindingFlags.Instance);
+                var exception = Assert.Throws<TargetInvocationException>(() => timerEvent.Invoke(MainPluginOf(skin), new object[] { null }));
+
+                Assert.Equal("REBOOT!", exception.InnerException.Message);
+                Assert.False(SettingsHelper.IsNeedReboot);
+                Assert.Contains("Example instance 2.0.0.0: BeforeReboot(TimerEvent)", PluginLog());
+                Assert.Empty(Front.Buttons);
+            }
+        }
+
+        [Fact]
+        public void Menu_CheckUpdates_AnswersSuccess()
+        {
+            using (StartPlugin())
+            {
+                Assert.Equal("Check updates: Success", Press("PluginMain", 1)[1]);
+            }
+        }
+
+        [Fact]
+        public void Menu_UpdateSettings_ReadsSettingsJsonAgain_EntriesGivenOverride()
+        {
+            var settingsPath = Path.Combine(PluginFolder, "settings.json");
+            var shipped = File.ReadAllText(settingsPath);
+            using (StartPlugin())
+            {
+                Assert.Equal("localhost:5443", SettingsHelper.MonitoringServiceDomain);
+                try
+                {
+                    File.WriteAllText(settingsPath, "{ \"UpdatePeriodTime\": \"00:10:00\", \"MonitoringServiceDomain\": \"\", \"AllowPreview\": true }");
+
+                    Assert.Equal("Update settings: Success", Press("PluginMain", 2)[1]);
+                }
+                finally
+                {
+                    File.WriteAllText(settingsPath, shipped);
+                }
+                Assert.Equal(TimeSpan.FromMinutes(10), SettingsHelper.UpdatePeriodTime);
+                Assert.True(SettingsHelper.AllowPreview);
+                Assert.Equal("localhost:5443", SettingsHelper.MonitoringServiceDomain);
+            }
+        }
+
+        [Fact]
+        public void Dispose_TellsInstanceAndRemovesButtons()
+        {
+            StartPlugin().Dispose();
+
+            Assert.Contains("Example instance 2.0.0.0: BeforeReboot(Dispose)", PluginLog());
+            Assert.Empty(Front.Buttons);
+        }
+
+        [Fact]
+        public void FrontProperties_AreReadFromTheFilesTheFrontWrites()
+        {
+            using (StartPlugin())
+            {
+                Assert.Matches(@"^\$1\.0\$\w{40}$", IikoHelper.Hwid);
+                Assert.Equal(System.Diagnostics.Process.GetCurrentProcess().Id, IikoHelper.FrontProcessId);
+                Assert.Equal("v9", IikoHelper.CurrentSdkVersion);
+                Assert.Equal("http://localhost:8080/", IikoHelper.IikoServerUrl);
+            }
+        }
+    }
+}
