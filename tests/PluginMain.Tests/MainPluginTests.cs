@@ -16,9 +16,9 @@ namespace PluginMain.Tests
             using (StartPlugin())
             {
                 Assert.Equal(LicenseType.Free, MainPlugin.LicenseType);
-                Assert.Equal(new Version(2, 0, 0, 0), MainPlugin.InstancePluginVersion);
+                Assert.Equal(new Version(3, 0, 0, 0), MainPlugin.InstancePluginVersion);
                 Assert.Contains("[notification] PluginMain: PluginMain started!", Front.Messages);
-                Assert.Contains("Example instance 2.0.0.0 started", PluginLog());
+                Assert.Contains("Example instance 3.0.0.0 started", PluginLog());
             }
         }
 
@@ -30,7 +30,7 @@ namespace PluginMain.Tests
                 var popups = Press("PluginMain", 3);
 
                 Assert.Equal("PluginMain: Restart, Check updates, Update settings, Example: hello, Example: change config", popups[0]);
-                Assert.Equal("Example instance: Hello from the example instance 2.0.0.0", popups[1]);
+                Assert.Equal("Example instance: Hello from the example instance 3.0.0.0", popups[1]);
             }
         }
 
@@ -47,7 +47,7 @@ namespace PluginMain.Tests
 
                 Assert.Equal("REBOOT!", exception.InnerException.Message);
                 Assert.False(SettingsHelper.IsNeedReboot);
-                Assert.Contains("Example instance 2.0.0.0: BeforeReboot(TimerEvent)", PluginLog());
+                Assert.Contains("Example instance 3.0.0.0: BeforeReboot(TimerEvent)", PluginLog());
                 Assert.Empty(Front.Buttons);
             }
         }
@@ -71,7 +71,7 @@ namespace PluginMain.Tests
                 Assert.Equal("localhost:5443", SettingsHelper.MonitoringServiceDomain);
                 try
                 {
-                    File.WriteAllText(settingsPath, "{ \"UpdatePeriodTime\": \"00:10:00\", \"MonitoringServiceDomain\": \"\", \"AllowPreview\": true }");
+                    File.WriteAllText(settingsPath, "{ \"UpdatePeriodTime\": \"00:10:00\", \"MonitoringServiceDomain\": \"\", \"Tag\": [\"hall\"] }");
 
                     Assert.Equal("Update settings: Success", Press("PluginMain", 2)[1]);
                 }
@@ -80,7 +80,7 @@ namespace PluginMain.Tests
                     File.WriteAllText(settingsPath, shipped);
                 }
                 Assert.Equal(TimeSpan.FromMinutes(10), SettingsHelper.UpdatePeriodTime);
-                Assert.True(SettingsHelper.AllowPreview);
+                Assert.Equal(new[] { "hall" }, SettingsHelper.Tag);
                 Assert.Equal("localhost:5443", SettingsHelper.MonitoringServiceDomain);
             }
         }
@@ -90,7 +90,7 @@ namespace PluginMain.Tests
         {
             StartPlugin().Dispose();
 
-            Assert.Contains("Example instance 2.0.0.0: BeforeReboot(Dispose)", PluginLog());
+            Assert.Contains("Example instance 3.0.0.0: BeforeReboot(Dispose)", PluginLog());
             Assert.Empty(Front.Buttons);
         }
 

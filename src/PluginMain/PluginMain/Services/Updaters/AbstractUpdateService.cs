@@ -59,7 +59,7 @@ namespace PluginMain.Services.Updaters
                 if (!File.Exists(SettingsHelper.UpdaterFileFullName))
                 {
                     var lst = _rulesInfo.Updater.Where(x => !x.Value.Depricated && x.Value.MinMainPluginVersion <= SettingsHelper.MainPluginVersion
-                        && (x.Value.MaxMainPluginVersion is null || x.Value.MaxMainPluginVersion <= SettingsHelper.MainPluginVersion) && (!x.Value.IsPreview || SettingsHelper.AllowPreview));
+                        && (x.Value.MaxMainPluginVersion is null || SettingsHelper.MainPluginVersion <= x.Value.MaxMainPluginVersion) && (!x.Value.IsPreview || SettingsHelper.AllowPreview));
                     _updaterVersion = lst.Max(x => x.Key);
 
                     if (_updaterVersion is null)
