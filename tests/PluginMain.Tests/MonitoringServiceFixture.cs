@@ -64,7 +64,8 @@ namespace PluginMain.Tests
 
         /// <summary>
         /// Starts the plugin as the front does (the stand-in refuses the licence), then goes on behind the licence check
-        /// as MainPlugin does after it, with the services of the licence type given.
+        /// as MainPlugin does after it, with the services of the licence type given. The stand-in answers the started
+        /// version with "Unlicensed", so the plugin asks for a restart: that request is waited for and taken back.
         /// </summary>
         public static (IUpdateService Updater, IPluginInstanceHandler Handler) StartBehindLicenceCheck(LicenseType licenseType)
         {
@@ -78,6 +79,8 @@ namespace PluginMain.Tests
             handler.GetMaxVersionInstanceInfo();
             updater.CheckUpdates(UpdateSource.Startup).GetAwaiter().GetResult();
             handler.TryStartInstance();
+            WaitFor(() => SettingsHelper.IsNeedReboot);
+            SettingsHelper.ChangeIsNeedRebootProp();
             return (updater, handler);
         }
 

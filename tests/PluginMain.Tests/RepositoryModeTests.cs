@@ -53,7 +53,6 @@ namespace PluginMain.Tests
                 Assert.Contains("[3.0.0.0] support SDK version V8 but current version 'v9'", PluginLog());
                 Assert.Contains("[2.0.0.0] deprecated", PluginLog());
                 WaitFor(() => _monitoringService.Output.Contains($"started version: {MainPlugin.PluginId} 1.0.0.0"));
-                WaitFor(() => SettingsHelper.IsNeedReboot);
             }
             finally
             {

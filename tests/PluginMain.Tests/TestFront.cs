@@ -35,13 +35,13 @@ namespace PluginMain.Tests
         }
 
         /// <summary>
-        /// Presses the plugin-menu button with the caption given and answers its chooser popups; returns the popups shown.
+        /// Presses the newest plugin-menu button with the caption given and answers its chooser popups; returns the popups shown.
         /// </summary>
         public static List<string> Press(string caption, params int[] choices)
         {
             var viewManager = new ScriptedViewManager(choices);
             Front.ViewManager = viewManager;
-            Front.PressButton(Front.Buttons.FindIndex(x => x.Caption == caption));
+            Front.PressButton(Front.Buttons.FindLastIndex(x => x.Caption == caption));
             return viewManager.Popups;
         }
 
