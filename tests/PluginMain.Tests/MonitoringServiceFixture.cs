@@ -26,6 +26,7 @@ namespace PluginMain.Tests
             {
                 root = Path.GetDirectoryName(root);
             }
+            DataFolder = Path.Combine(root, "out", "MonitoringData");
             _process = Process.Start(new ProcessStartInfo("bash", $"\"{root}/stubs/MonitoringService/run.sh\"") { UseShellExecute = false, RedirectStandardOutput = true });
             _process.OutputDataReceived += (sender, e) =>
             {
@@ -37,6 +38,8 @@ namespace PluginMain.Tests
             _process.BeginOutputReadLine();
             WaitFor(() => Output.Contains("monitoring service ready"));
         }
+
+        public string DataFolder { get; }
 
         public string Output
         {

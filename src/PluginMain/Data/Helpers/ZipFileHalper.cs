@@ -22,6 +22,11 @@ namespace Data.Helpers
                         Directory.CreateDirectory(Path.GetDirectoryName(target));
                         if (!string.IsNullOrEmpty(entry.Name))
                         {
+                            if (overwrite)
+                            {
+                                // a new file rather than the old one rewritten: a running process may have the old one loaded
+                                File.Delete(target);
+                            }
                             entry.ExtractToFile(target, overwrite);
                         }
                     }

@@ -161,11 +161,16 @@ namespace PluginMain.Services
             foreach (var Instance in Instances)
             {
                 Instance.OnRequestRebootFromInstance += OnRequestRebootFromInstance;
-                Instance.OnConfigChangedFromInstance += OnConfigChangedFromInstance;
+                Instance.OnConfigChangedFromInstance += ConfigChangedFromInstance;
                 Instance.OnNeedConfigInstance += OnNeedConfigInstance;
                 Instance.OnInstanceDisposed += OnInstanceDisposed;
                 Instance.Init();
             }
+        }
+
+        private void ConfigChangedFromInstance(object sender, InstanceConfigurations e)
+        {
+            OnConfigChangedFromInstance?.Invoke(sender, e);
         }
 
         private void OnRequestRebootFromInstance(object sender, bool e)
@@ -221,7 +226,7 @@ namespace PluginMain.Services
             {
                 foreach (var item in Instances)
                 {
-                    item.OnConfigChangedFromInstance -= OnConfigChangedFromInstance;
+                    item.OnConfigChangedFromInstance -= ConfigChangedFromInstance;
 
                     if (!item.IsStoped)
                     {
