@@ -87,8 +87,13 @@ namespace PluginMain.Tests
             return (updater, handler);
         }
 
-        public static void ResetUpdateFlags()
+        /// <summary>
+        /// Disposes what StartBehindLicenceCheck started and takes back the update flags it left.
+        /// </summary>
+        public static void Stop(IUpdateService updater, IPluginInstanceHandler handler)
         {
+            handler.Dispose();
+            updater.Dispose();
             if (SettingsHelper.IsNeedReboot)
             {
                 SettingsHelper.ChangeIsNeedRebootProp();

@@ -56,9 +56,7 @@ namespace PluginMain.Tests
             }
             finally
             {
-                handler.Dispose();
-                updater.Dispose();
-                ResetUpdateFlags();
+                Stop(updater, handler);
             }
         }
     }

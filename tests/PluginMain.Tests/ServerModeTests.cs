@@ -133,9 +133,7 @@ namespace PluginMain.Tests
 
         public void Dispose()
         {
-            _handler.Dispose();
-            _updater.Dispose();
-            ResetUpdateFlags();
+            Stop(_updater, _handler);
         }
     }
 }

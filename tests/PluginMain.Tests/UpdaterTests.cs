@@ -56,9 +56,7 @@ namespace PluginMain.Tests
             }
             finally
             {
-                handler.Dispose();
-                updater.Dispose();
-                ResetUpdateFlags();
+                Stop(updater, handler);
             }
         }
 
@@ -77,9 +75,7 @@ namespace PluginMain.Tests
             }
             finally
             {
-                handler.Dispose();
-                updater.Dispose();
-                ResetUpdateFlags();
+                Stop(updater, handler);
             }
         }
 
@@ -97,9 +93,7 @@ namespace PluginMain.Tests
             Assert.Contains("Dispose plugin - main plugin update started.", PluginLog());
             Assert.False(File.Exists(mainPluginZip));
             Assert.False(SettingsHelper.IsNeedUpdateMainPlugin);
-            handler.Dispose();
-            updater.Dispose();
-            ResetUpdateFlags();
+            Stop(updater, handler);
         }
     }
 }
