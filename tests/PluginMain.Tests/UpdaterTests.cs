@@ -80,6 +80,27 @@ namespace PluginMain.Tests
         }
 
         [Fact]
+        public void CafeSessionClosedTimer_WithMainPluginUpdateWaiting_RunsTheUpdate()
+        {
+            var (updater, handler) = StartBehindLicenceCheck(LicenseType.Gcs);
+            var mainPluginZip = MakeZip("PluginMain_1_3_0_0.zip", "main-plugin-update.txt");
+            try
+            {
+                Front.AllCafeSessionsClosed = true;
+
+                typeof(AbstractUpdateService).GetMethod("UpdateTimerEvent", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { "CafeSessionClosed" });
+
+                WaitFor(() => Front.Messages.Contains("[notification] PluginMain: PluginMain updated to 1.3.0.0, restart the front to load it"));
+                Assert.False(File.Exists(mainPluginZip));
+            }
+            finally
+            {
+                Front.AllCafeSessionsClosed = false;
+                Stop(updater, handler);
+            }
+        }
+
+        [Fact]
         public void Dispose_WithMainPluginUpdatePending_RunsTheUpdate()
         {
             var (updater, handler) = StartBehindLicenceCheck(LicenseType.Gcs);
