@@ -7,6 +7,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reactive.Disposables;
 using System.Reactive.Subjects;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -95,7 +96,7 @@ namespace iikoFront
         {
             var button = (caption, callback);
             Buttons.Add(button);
-            return new Unsubscriber(() => Buttons.Remove(button));
+            return Disposable.Create(() => Buttons.Remove(button));
         }
 
         public void AddNotificationMessage(string message, string title) => ShowMessage("notification", message, title);
@@ -144,22 +145,6 @@ namespace iikoFront
             lock (_pluginLog)
             {
                 File.AppendAllText(_pluginLog, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss,fff} [{level}] {message}{Environment.NewLine}");
-            }
-        }
-
-        private sealed class Unsubscriber : IDisposable
-        {
-            private Action _action;
-
-            public Unsubscriber(Action action)
-            {
-                _action = action;
-            }
-
-            public void Dispose()
-            {
-                _action?.Invoke();
-                _action = null;
             }
         }
     }
