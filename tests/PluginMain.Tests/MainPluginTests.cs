@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Data.Enums;
 using PluginMain.Helpers;
@@ -48,6 +49,22 @@ namespace PluginMain.Tests
                 Assert.Equal("REBOOT!", exception.InnerException.Message);
                 Assert.False(SettingsHelper.IsNeedReboot);
                 Assert.Contains("Example instance 3.0.0.0: BeforeReboot(TimerEvent)", PluginLog());
+                Assert.Empty(Front.Buttons);
+            }
+        }
+
+        [Fact]
+        public void Restart_WithoutInstanceHandler_StillDisposesAndReboots()
+        {
+            using (var skin = StartPlugin())
+            {
+                typeof(MainPlugin).GetField("_pluginInstanceHandler", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(MainPluginOf(skin), null);
+                Press("PluginMain", 0);
+
+                var timerEvent = typeof(MainPlugin).GetMethod("TimerEvent", BindingFlags.NonPublic | BindingFlags.Instance);
+                var exception = Assert.Throws<TargetInvocationException>(() => timerEvent.Invoke(MainPluginOf(skin), new object[] { null }));
+
+                Assert.Equal("REBOOT!", exception.InnerException.Message);
                 Assert.Empty(Front.Buttons);
             }
         }
@@ -103,6 +120,19 @@ namespace PluginMain.Tests
                 Assert.Equal(System.Diagnostics.Process.GetCurrentProcess().Id, IikoHelper.FrontProcessId);
                 Assert.Equal("v9", IikoHelper.CurrentSdkVersion);
                 Assert.Equal("http://localhost:8080/", IikoHelper.IikoServerUrl);
+
+                var cashServerLog = Path.Combine(DataFolder, "Logs", "cash-server.log");
+                var lines = File.ReadAllLines(cashServerLog).ToList();
+                lines.InsertRange(0, Enumerable.Repeat("2026-01-01T00:00:00 [INFO] Plugin host started: ParentProcessId=1", 40));
+                lines.AddRange(Enumerable.Repeat("2026-01-01T00:00:00 [INFO] Order saved", 40));
+                File.WriteAllLines(cashServerLog, lines);
+                typeof(IikoHelper).GetField("_hwid", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+                typeof(IikoHelper).GetField("_frontProcessId", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0);
+
+                IikoHelper.SetProps().Wait();
+
+                Assert.Matches(@"^\$1\.0\$\w{40}$", IikoHelper.Hwid);
+                Assert.Equal(System.Diagnostics.Process.GetCurrentProcess().Id, IikoHelper.FrontProcessId);
             }
         }
     }

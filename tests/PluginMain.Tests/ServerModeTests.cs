@@ -1,10 +1,15 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
+using System.Net.WebSockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Threading.Tasks;
 using Data.DTOs;
 using Data.Enums;
 using PluginMain.Abstractions;
@@ -46,6 +51,25 @@ namespace PluginMain.Tests
             _handler.ButtonPressed("Example: change config", (null, null));
 
             WaitFor(() => _monitoringService.Output.Contains("plugin request: UpdatedConfig {\"Values\":{\"Greeting\":\"Hello from the server\",\"ChangedAt\""));
+        }
+
+        [Fact]
+        public void ConnectionDrop_FailsWaitingRequest_InstanceConfigChangeFailureIsLogged()
+        {
+            var connector = DependencyInjectionHelper.GetService<IServerConnector>();
+            var requests = (ConcurrentDictionary<string, TaskCompletionSource<JsonNode>>)connector.GetType().GetField("_requests", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connector);
+            var waiting = new TaskCompletionSource<JsonNode>();
+            requests["waiting"] = waiting;
+            var socket = connector.GetType().GetField("_socket", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            ((ClientWebSocket)socket.GetValue(connector)).Abort();
+            socket.SetValue(connector, new ClientWebSocket());
+            _handler.ButtonPressed("Example: change config", (null, null));
+            _handler.BeforeReboot("ConnectionDrop");
+
+            Assert.Throws<AggregateException>(() => waiting.Task.Wait(TimeSpan.FromSeconds(30)));
+            WaitFor(() => PluginLog().Contains("at PluginMain.Services.Updaters.ServerUpdateService.OnConfigChangedFromInstance"));
+            WaitFor(() => PluginLog().Contains("at PluginMain.Services.Updaters.AbstractUpdateService.OnInstanceDisposedAsync"));
         }
 
         [Fact]
@@ -120,6 +144,15 @@ namespace PluginMain.Tests
             Assert.Equal("Directory not available", (string)Command("GetDirectoryInfo", new { path = "pluginPath/missing", source = "plugin" })["Error"]);
             Assert.Equal("false", Command("SendFolder", new { url = Upload, path = "pluginPath/empty" }).ToJsonString());
             Assert.Equal("File or directory not available", (string)Command("SendFolder", new { url = Upload, path = "pluginPath/missing" })["Error"]);
+
+            var escapingZip = Path.Combine(_monitoringService.DataFolder, "repo", "plugin", "Escaping.zip");
+            using (var archive = ZipFile.Open(escapingZip, ZipArchiveMode.Create))
+            {
+                archive.CreateEntry("../escaped.txt");
+            }
+            Command("DownloadFile", new { url = "https://localhost:5443/repo/plugin/Escaping.zip", path = Path.Combine(DataFolder, "escaping"), extract = true });
+            File.Delete(escapingZip);
+            Assert.False(File.Exists(Path.Combine(DataFolder, "escaped.txt")));
         }
 
         [Fact]

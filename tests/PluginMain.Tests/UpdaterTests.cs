@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
+using System.Threading;
 using Data.Enums;
 using PluginMain.Helpers;
 using PluginMain.Services.Updaters;
@@ -92,6 +93,27 @@ namespace PluginMain.Tests
 
                 WaitFor(() => Front.Messages.Contains("[notification] PluginMain: PluginMain updated to 1.3.0.0, restart the front to load it"));
                 Assert.False(File.Exists(mainPluginZip));
+            }
+            finally
+            {
+                Front.AllCafeSessionsClosed = false;
+                Stop(updater, handler);
+            }
+        }
+
+        [Fact]
+        public void CafeSessionClosing_Again_ReplacesTheWaitingTimer()
+        {
+            var (updater, handler) = StartBehindLicenceCheck(LicenseType.Gcs);
+            var timerField = typeof(AbstractUpdateService).GetField("_cafeSessionCloseUpdateTimer", BindingFlags.NonPublic | BindingFlags.Instance);
+            try
+            {
+                Front.CloseCafeSession();
+                var first = (Timer)timerField.GetValue(updater);
+                Front.CloseCafeSession();
+
+                Assert.NotSame(first, timerField.GetValue(updater));
+                Assert.Throws<ObjectDisposedException>(() => first.Change(Timeout.Infinite, Timeout.Infinite));
             }
             finally
             {

@@ -209,7 +209,7 @@ namespace PluginMain
             {
                 SettingsHelper.ChangeIsNeedRebootProp();
 
-                _pluginInstanceHandler!.BeforeReboot("TimerEvent");
+                _pluginInstanceHandler?.BeforeReboot("TimerEvent");
 
                 _subscriptions?.ForEach(x => x?.Dispose());
 

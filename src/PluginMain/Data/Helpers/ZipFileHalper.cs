@@ -18,7 +18,11 @@ namespace Data.Helpers
                 {
                     foreach (var entry in archive.Entries)
                     {
-                        var target = Path.Combine(destinationPath, entry.FullName);
+                        var target = Path.GetFullPath(Path.Combine(destinationPath, entry.FullName));
+                        if (!target.StartsWith(Path.GetFullPath(destinationPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
+                        {
+                            throw new IOException($"Zip entry '{entry.FullName}' is outside '{destinationPath}'");
+                        }
                         Directory.CreateDirectory(Path.GetDirectoryName(target));
                         if (!string.IsNullOrEmpty(entry.Name))
                         {

@@ -131,6 +131,7 @@ internal static class IikoHelper
             while (position > 0)
             {
                 fs.Seek(--position, SeekOrigin.Begin);
+                streamReader.DiscardBufferedData();
                 if (fs.ReadByte() == '\n')
                 {
                     if (!string.IsNullOrWhiteSpace(line1))

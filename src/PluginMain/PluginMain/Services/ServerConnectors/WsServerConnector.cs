@@ -150,6 +150,13 @@ namespace PluginMain.Services.ServerConnectors
                 _logger.Error(ex);
             }
             _logger.Warn("Disconnected from the server");
+            foreach (var id in _requests.Keys)
+            {
+                if (_requests.TryRemove(id, out var request))
+                {
+                    request.TrySetException(new WebSocketException("Disconnected from the server"));
+                }
+            }
             await ConnectAsync();
         }
 

@@ -379,6 +379,7 @@ namespace PluginMain.Services.Updaters
                 {
                     return;
                 }
+                _cafeSessionCloseUpdateTimer?.Dispose();
                 _subscriptions.Add(_cafeSessionCloseUpdateTimer = new Timer(UpdateTimerEvent, "CafeSessionClosed", TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30)));
             }
             catch (Exception ex)
@@ -498,20 +499,34 @@ namespace PluginMain.Services.Updaters
 
         private async void OnInstanceStartedAsync(object sender, EventArgs e)
         {
-            var response = await SendStartedInstanceVersionAsync();
-            if (response is not null && response.Success)
+            try
             {
-                if (!MainPlugin.LicenseType.Equals(response.LicenseType))
+                var response = await SendStartedInstanceVersionAsync();
+                if (response is not null && response.Success)
                 {
-                    _logger.Warn($"Changed license type from '{MainPlugin.LicenseType}' to '{response.LicenseType}'. The plugin will be reloaded.");
-                    SettingsHelper.ChangeIsNeedRebootProp();
+                    if (!MainPlugin.LicenseType.Equals(response.LicenseType))
+                    {
+                        _logger.Warn($"Changed license type from '{MainPlugin.LicenseType}' to '{response.LicenseType}'. The plugin will be reloaded.");
+                        SettingsHelper.ChangeIsNeedRebootProp();
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex);
             }
         }
 
         private async void OnInstanceDisposedAsync(object sender, EventArgs e)
         {
-            await SendInstanceDisposedAsync();
+            try
+            {
+                await SendInstanceDisposedAsync();
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex);
+            }
         }
 
         protected abstract Task<SetStartedInstanceResponse> SendStartedInstanceVersionAsync();

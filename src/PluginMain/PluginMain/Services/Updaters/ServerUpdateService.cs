@@ -72,7 +72,14 @@ namespace PluginMain.Services.Updaters
 
         private async void OnConfigChangedFromInstance(object sender, InstanceConfigurations newConfig)
         {
-            await _serverConnector.SendUpdatedConfig(newConfig);
+            try
+            {
+                await _serverConnector.SendUpdatedConfig(newConfig);
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex);
+            }
         }
 
         protected async override Task<bool> ShouldTriggerUpdate(UpdateSource source)
