@@ -12,6 +12,7 @@ namespace Data.Helpers
         /// </summary>
         public static void ExtractToDirectory(string sourcePath, List<string> names, string destinationPath, bool overwrite)
         {
+            var destinationFolder = Path.GetFullPath(destinationPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             foreach (var zipPath in Directory.GetFiles(sourcePath, "*.zip").Where(x => names.Any(Path.GetFileName(x).StartsWith)))
             {
                 using (var archive = ZipFile.OpenRead(zipPath))
@@ -19,7 +20,7 @@ namespace Data.Helpers
                     foreach (var entry in archive.Entries)
                     {
                         var target = Path.GetFullPath(Path.Combine(destinationPath, entry.FullName));
-                        if (!target.StartsWith(Path.GetFullPath(destinationPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
+                        if (!target.StartsWith(destinationFolder))
                         {
                             throw new IOException($"Zip entry '{entry.FullName}' is outside '{destinationPath}'");
                         }
