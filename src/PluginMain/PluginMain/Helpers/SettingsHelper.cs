@@ -17,7 +17,7 @@ namespace PluginMain.Helpers
         private const string SettingsFileName = "settings.json";
 
         public static string LocalPath { get; private set; } = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-        public static string СashServerPath { get; private set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "iiko/CashServer");
+        public static string CashServerPath { get; private set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "iiko/CashServer");
         public static Version MainPluginDllVersion { get; internal set; } = Assembly.GetExecutingAssembly().GetName().Version;
         public static int LicenseId { get; private set; }
         public static string PluginName { get; private set; }

@@ -551,7 +551,7 @@ namespace PluginMain.Services
         {
             if (relativePath.StartsWith(_cashServerPath, StringComparison.OrdinalIgnoreCase))
             {
-                return relativePath.Replace(_cashServerPath, SettingsHelper.СashServerPath);
+                return relativePath.Replace(_cashServerPath, SettingsHelper.CashServerPath);
             }
 
             if (relativePath.StartsWith(_pluginPath, StringComparison.OrdinalIgnoreCase))
