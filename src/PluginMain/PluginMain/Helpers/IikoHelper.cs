@@ -1,4 +1,3 @@
-using Data.Abstractions;
 using PluginMain.Abstractions;
 using System;
 using System.Collections.Generic;
@@ -187,9 +186,9 @@ internal static class IikoHelper
                 if (string.IsNullOrWhiteSpace(_currentSdkVersion))
                 {
                     var versionRegex = new Regex(@"Initialized as (V\d?\w+) plugin");
-                    var models01 = versionRegex.Matches(combinedText);
-                    if (models01.Count > 0)
-                        _currentSdkVersion = models01[models01.Count - 1].Groups[1].Value.ToLower();
+                    var matches = versionRegex.Matches(combinedText);
+                    if (matches.Count > 0)
+                        _currentSdkVersion = matches[matches.Count - 1].Groups[1].Value.ToLower();
                 }
                 if (! (string.IsNullOrWhiteSpace(_currentSdkVersion) || _iikoVersion == null))
                     return;
@@ -245,14 +244,14 @@ internal static class IikoHelper
             var serverUrlNode = iikoConfigDocument.Root.Element("serverUrl");
             if (serverUrlNode == null)
             {
-                ((ILoggerService)_logger).Error("Failed to get server url - element not found.");
+                _logger.Error("Failed to get server url - element not found.");
                 return;
             }
             _iikoServerUrl = serverUrlNode.Value.ToLower().Replace("resto", string.Empty);
         }
         catch (Exception ex)
         {
-            ((ILoggerService)_logger).Error($"Failed to get server url: {ex}");
+            _logger.Error($"Failed to get server url: {ex}");
         }
     }
 
