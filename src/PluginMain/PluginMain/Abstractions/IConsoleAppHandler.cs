@@ -5,6 +5,6 @@ namespace PluginMain.Abstractions
 {
     public interface IConsoleAppHandler
     {
-        V? LaunchConsoleAppUpdater<V>(ConsoleAppMethod method, IConsoleAppMessageData obj) where V : IConsoleAppMessageData;
+        V? LaunchConsoleAppUpdater<V>(ConsoleAppMethod method, IConsoleAppMessageData data) where V : IConsoleAppMessageData;
     }
 }

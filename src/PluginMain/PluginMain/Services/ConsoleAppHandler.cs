@@ -25,9 +25,9 @@ namespace PluginMain.Services
             _logger = logger;
         }
 
-        public V? LaunchConsoleAppUpdater<V>(ConsoleAppMethod method, IConsoleAppMessageData obj) where V : IConsoleAppMessageData
+        public V? LaunchConsoleAppUpdater<V>(ConsoleAppMethod method, IConsoleAppMessageData data) where V : IConsoleAppMessageData
         {
-            ConsoleAppMessageInfo message = new(ConsoleAppMessageType.New, method, obj);
+            ConsoleAppMessageInfo message = new(ConsoleAppMessageType.New, method, data);
 
             ProcessStartInfo startInfo = new()
             {

@@ -211,8 +211,8 @@ namespace PluginMain.Services
 
                 var fields = properties.Split(',');
 
-                var computerSystem = $"SELECT {properties} FROM {className}";
-                using (var searcher = new ManagementObjectSearcher(computerSystem))
+                var query = $"SELECT {properties} FROM {className}";
+                using (var searcher = new ManagementObjectSearcher(query))
                 {
                     foreach (var obj in searcher.Get())
                     {

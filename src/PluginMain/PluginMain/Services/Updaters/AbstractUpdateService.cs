@@ -58,9 +58,9 @@ namespace PluginMain.Services.Updaters
                 }
                 if (!File.Exists(SettingsHelper.UpdaterFileFullName))
                 {
-                    var lst = _rulesInfo.Updater.Where(x => !x.Value.Depricated && x.Value.MinMainPluginVersion <= SettingsHelper.MainPluginVersion
+                    var suitableUpdaters = _rulesInfo.Updater.Where(x => !x.Value.Depricated && x.Value.MinMainPluginVersion <= SettingsHelper.MainPluginVersion
                         && (x.Value.MaxMainPluginVersion is null || SettingsHelper.MainPluginVersion <= x.Value.MaxMainPluginVersion) && (!x.Value.IsPreview || SettingsHelper.AllowPreview));
-                    _updaterVersion = lst.Max(x => x.Key);
+                    _updaterVersion = suitableUpdaters.Max(x => x.Key);
 
                     if (_updaterVersion is null)
                     {
